@@ -55,7 +55,8 @@ public sealed class StitchDog : BaseUnityPlugin {
                     detailsTexture = LoadPng(Path.Combine(directory, "StitchDetails.png"));
                     detailsMask = LoadPng(Path.Combine(directory, "StitchDetailsMask.png"));
                     details = StitchDetails.Load(Path.Combine(directory, "Stitch.details"));
-                } catch(Exception e) when(e is IOException || e is UnauthorizedAccessException || e is ArgumentException) {
+                } catch(Exception e) when(e is IOException || e is InvalidDataException || e is UnauthorizedAccessException
+                    || e is ArgumentException) {
                     Logger.LogWarning("Using the fur texture without optional terrier details: " + e.Message);
                 }
             }
@@ -67,7 +68,8 @@ public sealed class StitchDog : BaseUnityPlugin {
             new Harmony(Id).Patch(AccessTools.DeclaredMethod(typeof(MouthDogAI), "Start", Type.EmptyTypes),
                 postfix: new HarmonyMethod(typeof(StitchDog), nameof(AfterDogStart)));
             Logger.LogInfo("Loaded Stitch.png; original AI, audio, animation controller and colliders are retained.");
-        } catch(Exception e) when(e is IOException || e is UnauthorizedAccessException || e is ArgumentException) {
+        } catch(Exception e) when(e is IOException || e is InvalidDataException || e is UnauthorizedAccessException
+            || e is ArgumentException) {
             Logger.LogError("Could not load the Stitch skin. The original dog will be used. " + e.Message);
         }
     }
@@ -121,7 +123,13 @@ public sealed class StitchDog : BaseUnityPlugin {
         Texture2D newSkin = LoadPng(Path.Combine(plugin.directory, "Stitch.png"));
         Texture2D newDetails = null, newMask = null;
         StitchDetails newCosmetic = null;
+        // The current body assets are set aside, so LoadBodyAssets loads the new ones before any is destroyed.
+        Texture2D oldFallback = plugin.fallback, oldBodyMask = plugin.bodyMask;
+        StitchDetails oldBody0 = plugin.body0, oldBody1 = plugin.body1;
+        plugin.fallback = plugin.bodyMask = null;
+        plugin.body0 = plugin.body1 = null;
         try {
+            plugin.LoadBodyAssets();
             if(plugin.useDetails) {
                 newDetails = LoadPng(Path.Combine(plugin.directory, "StitchDetails.png"));
                 newMask = LoadPng(Path.Combine(plugin.directory, "StitchDetailsMask.png"));
@@ -131,6 +139,13 @@ public sealed class StitchDog : BaseUnityPlugin {
             UnityEngine.Object.Destroy(newSkin);
             if(newDetails != null) UnityEngine.Object.Destroy(newDetails);
             if(newMask != null) UnityEngine.Object.Destroy(newMask);
+            // The body assets that did load go too, and the current ones are put back.
+            if(plugin.fallback != null) UnityEngine.Object.Destroy(plugin.fallback);
+            if(plugin.bodyMask != null) UnityEngine.Object.Destroy(plugin.bodyMask);
+            if(plugin.body0 != null) plugin.body0.Release();
+            if(plugin.body1 != null) plugin.body1.Release();
+            plugin.fallback = oldFallback; plugin.bodyMask = oldBodyMask;
+            plugin.body0 = oldBody0; plugin.body1 = oldBody1;
             throw;
         }
         UnityEngine.Object.Destroy(plugin.skin);
@@ -138,10 +153,10 @@ public sealed class StitchDog : BaseUnityPlugin {
         if(plugin.detailsMask != null) UnityEngine.Object.Destroy(plugin.detailsMask);
         if(plugin.detailsMaterial != null) UnityEngine.Object.Destroy(plugin.detailsMaterial);
         if(plugin.details != null) plugin.details.Release();
-        if(plugin.body0 != null) plugin.body0.Release();
-        if(plugin.body1 != null) plugin.body1.Release();
-        if(plugin.fallback != null) UnityEngine.Object.Destroy(plugin.fallback);
-        if(plugin.bodyMask != null) UnityEngine.Object.Destroy(plugin.bodyMask);
+        if(oldBody0 != null) oldBody0.Release();
+        if(oldBody1 != null) oldBody1.Release();
+        if(oldFallback != null) UnityEngine.Object.Destroy(oldFallback);
+        if(oldBodyMask != null) UnityEngine.Object.Destroy(oldBodyMask);
         if(plugin.bodyMaterial != null) UnityEngine.Object.Destroy(plugin.bodyMaterial);
         plugin.skin = newSkin;
         plugin.detailsTexture = newDetails;
@@ -151,7 +166,6 @@ public sealed class StitchDog : BaseUnityPlugin {
         // material uses no loaded texture and is kept.
         plugin.detailsMaterial = null;
         plugin.bodyMaterial = null;
-        plugin.LoadBodyAssets();
     }
 
     private static void AfterDogStart(MouthDogAI __instance) {
