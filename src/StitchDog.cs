@@ -111,7 +111,7 @@ public sealed class StitchDog : BaseUnityPlugin {
 
     /// <summary>
     /// This runs only when no dog exists and no peer is connected. Every new file loads before any
-    /// old asset is destroyed. If one fails, the partial new textures are destroyed and the
+    /// old asset is destroyed. If one fails, the partial new assets are destroyed and the
     /// exception rethrown, leaving the current assets in place.
     /// </summary>
     public static void ReloadForPreview() {
