@@ -94,13 +94,20 @@ public sealed class StitchDogTests : IDisposable {
     }
 
     [Fact]
-    public void MissingDetailsGiveFurOnly() {
-        Replace("StitchDetails.png", null);
-        Load();
-        Assert.Contains("[Warning:Stitch Eyeless Dog] Using the fur texture without optional terrier details", log.ToString());
-        GameObject dog = Spawn();
-        Assert.Equal("Stitch_OriginalShapeFur", Bodies(dog)[0].sharedMaterial.name);
-        Assert.Empty(Details(dog));
+    public void MissingOrBadDetailsGiveFurOnly() {
+        var cases = new (string file, byte[] data, string error)[] {
+            ("Stitch.details", With(Asset("Stitch.details"), 0, (byte)'X'), "Invalid Stitch detail header."),
+            ("StitchDetails.png", null, "Could not find file"),
+        };
+        // The bad file stays for the second case: the missing PNG, read first, is what fails there.
+        foreach(var (file, data, error) in cases) {
+            Replace(file, data);
+            Load();
+            Assert.Contains("[Warning:Stitch Eyeless Dog] Using the fur texture without optional terrier details: " + error, log.ToString());
+            GameObject dog = Spawn();
+            Assert.Equal("Stitch_OriginalShapeFur", Bodies(dog)[0].sharedMaterial.name);
+            Assert.Empty(Details(dog));
+        }
     }
 
     [Fact]
