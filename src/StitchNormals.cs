@@ -9,8 +9,9 @@ using UnityEngine;
 public sealed class StitchNormals : MonoBehaviour {
     private SkinnedMeshRenderer body;
     private Mesh own, baked;
-    private Matrix4x4[] poses;
+    private Matrix4x4[] poses, skin;
     private BoneWeight[] weights;
+    private Vector3[] normals;
 
     public void Initialize(SkinnedMeshRenderer renderer) {
         body = renderer;
@@ -20,6 +21,8 @@ public sealed class StitchNormals : MonoBehaviour {
             bindposes = shared.bindposes, boneWeights = shared.boneWeights, triangles = shared.triangles, bounds = shared.bounds };
         baked = new Mesh { name = shared.name + "_Baked" };
         poses = own.bindposes; weights = own.boneWeights;
+        // Sized once here, as the mesh never changes, so each frame allocates no arrays of its own.
+        skin = new Matrix4x4[poses.Length]; normals = new Vector3[weights.Length];
         renderer.sharedMesh = own;
     }
 
@@ -31,9 +34,7 @@ public sealed class StitchNormals : MonoBehaviour {
         Vector3[] surface = baked.normals;
         Transform[] bones = body.bones;
         Matrix4x4 toLocal = body.transform.worldToLocalMatrix;
-        Matrix4x4[] skin = new Matrix4x4[bones.Length];
         for(int i = 0; i < bones.Length; i++) skin[i] = toLocal * bones[i].localToWorldMatrix * poses[i];
-        Vector3[] normals = new Vector3[surface.Length];
         for(int v = 0; v < normals.Length; v++) {
             BoneWeight w = weights[v];
             Matrix4x4 blended = new Matrix4x4();
