@@ -10,7 +10,7 @@ using UnityEngine.Rendering.HighDefinition;
 // Direct skin for the unchanged MouthDogAI eyeless dog. We replace only the visual
 // LOD renderers' materials, retaining its bones, animator, audio, kill box, blinding
 // collider and network animation calls.
-[BepInPlugin("local.stitcheyelessdog", "Stitch Eyeless Dog", "1.1.0")]
+[BepInPlugin(Id, "Stitch Eyeless Dog", "1.1.0")]
 public sealed class StitchDog : BaseUnityPlugin {
     private const string Id = "local.stitcheyelessdog";
     private static readonly int BaseMap = Shader.PropertyToID("_BaseColorMap");
