@@ -121,8 +121,8 @@ public sealed class StitchDog : BaseUnityPlugin {
         }
         StitchDog plugin = instance;
         Texture2D newSkin = LoadPng(Path.Combine(plugin.directory, "Stitch.png"));
-        Texture2D newDetails = null, newMask = null;
-        StitchDetails newCosmetic = null;
+        Texture2D newDetailsTexture = null, newDetailsMask = null;
+        StitchDetails newDetails = null;
         // The current body assets are set aside, so LoadBodyAssets loads the new ones before any is destroyed.
         Texture2D oldFallback = plugin.fallback, oldBodyMask = plugin.bodyMask;
         StitchDetails oldBody0 = plugin.body0, oldBody1 = plugin.body1;
@@ -131,14 +131,14 @@ public sealed class StitchDog : BaseUnityPlugin {
         try {
             plugin.LoadBodyAssets();
             if(plugin.useDetails) {
-                newDetails = LoadPng(Path.Combine(plugin.directory, "StitchDetails.png"));
-                newMask = LoadPng(Path.Combine(plugin.directory, "StitchDetailsMask.png"));
-                newCosmetic = StitchDetails.Load(Path.Combine(plugin.directory, "Stitch.details"));
+                newDetailsTexture = LoadPng(Path.Combine(plugin.directory, "StitchDetails.png"));
+                newDetailsMask = LoadPng(Path.Combine(plugin.directory, "StitchDetailsMask.png"));
+                newDetails = StitchDetails.Load(Path.Combine(plugin.directory, "Stitch.details"));
             }
         } catch {
             UnityEngine.Object.Destroy(newSkin);
-            if(newDetails != null) UnityEngine.Object.Destroy(newDetails);
-            if(newMask != null) UnityEngine.Object.Destroy(newMask);
+            if(newDetailsTexture != null) UnityEngine.Object.Destroy(newDetailsTexture);
+            if(newDetailsMask != null) UnityEngine.Object.Destroy(newDetailsMask);
             // The body assets that did load go too, and the current ones are put back.
             if(plugin.fallback != null) UnityEngine.Object.Destroy(plugin.fallback);
             if(plugin.bodyMask != null) UnityEngine.Object.Destroy(plugin.bodyMask);
@@ -159,9 +159,9 @@ public sealed class StitchDog : BaseUnityPlugin {
         if(oldBodyMask != null) UnityEngine.Object.Destroy(oldBodyMask);
         if(plugin.bodyMaterial != null) UnityEngine.Object.Destroy(plugin.bodyMaterial);
         plugin.skin = newSkin;
-        plugin.detailsTexture = newDetails;
-        plugin.detailsMask = newMask;
-        plugin.details = newCosmetic;
+        plugin.detailsTexture = newDetailsTexture;
+        plugin.detailsMask = newDetailsMask;
+        plugin.details = newDetails;
         // Cleared so the next ApplyTo rebuilds both materials from the new textures. The tooth
         // material uses no loaded texture and is kept.
         plugin.detailsMaterial = null;
