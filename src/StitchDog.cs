@@ -274,8 +274,8 @@ public sealed class StitchDog : BaseUnityPlugin {
             LOD[] levels = group.GetLODs();
             for(int i = 0; i < levels.Length; i++) {
                 List<Renderer> retained = new List<Renderer>(levels[i].renderers);
-                foreach(Renderer old in levels[i].renderers) {
-                    if(old != null && cosmeticMap.TryGetValue(old, out Renderer replacement)) retained.Add(replacement);
+                foreach(Renderer listed in levels[i].renderers) {
+                    if(listed != null && cosmeticMap.TryGetValue(listed, out Renderer detail)) retained.Add(detail);
                 }
                 levels[i].renderers = retained.ToArray();
             }
